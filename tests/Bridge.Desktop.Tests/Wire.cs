@@ -9,8 +9,9 @@ using Bridge.Kit.Ipc;
 namespace Bridge.Desktop.Tests;
 
 /// The tests' machine: a copy of the stand-in's world, and folders of their own for the user's
-/// files, settings and temporary files, set before the program's code first runs.
-static class Wire
+/// files, settings and temporary files, set before the program's code first runs (so this class
+/// names none of the program's types).
+static class Machine
 {
     public static readonly string Home = Directory.CreateTempSubdirectory("desk-tests-").FullName;
 
@@ -33,13 +34,17 @@ static class Wire
             Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Home, folder)).FullName);
     }
 
-    static readonly BackEnd Back = new();
+}
+
+static class Wire
+{
+    static readonly Lazy<BackEnd> Back = new(() => new BackEnd());
 
     /// <summary>One request line through the wire, as the program serves it: its result, or its error text.</summary>
     public static async Task<JsonElement> Ask(string method, object? param = null)
     {
         var output = new StringWriter();
-        await Rpc.Serve(Back, new StringReader(JsonSerializer.Serialize(new { id = 7, method, @params = param })), output);
+        await Rpc.Serve(Back.Value, new StringReader(JsonSerializer.Serialize(new { id = 7, method, @params = param })), output);
         var answer = JsonDocument.Parse(output.ToString()).RootElement;
         Assert.Equal(7, answer.GetProperty("id").GetInt32());
         return answer.TryGetProperty("result", out var result) ? result : answer.GetProperty("error");
