@@ -47,7 +47,8 @@ internal static class DisplayModes
     public static Result Change(DisplayChange c)
     {
         var mode = NewMode();
-        if (c.Orientation is not (0 or 90 or 180 or 270) || !EnumDisplaySettingsW(c.Device, CurrentSettings, ref mode))
+        if (c.Orientation is not (0 or 90 or 180 or 270)) return Fail("A screen turns by 0, 90, 180 or 270 degrees. Pick one of those.");
+        if (!EnumDisplaySettingsW(c.Device, CurrentSettings, ref mode))
             return Fail("That screen wasn't found. Check that it's connected, then try again.");
         var portrait = c.Orientation is 90 or 270;
         mode.dmPelsWidth = (uint)(portrait ? c.Height : c.Width);
