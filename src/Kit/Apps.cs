@@ -114,7 +114,7 @@ internal sealed class Apps
     }
 
     /// <summary>The running processes whose program file can be read; others' processes can't be, and drop out.</summary>
-    static List<(int Pid, int Session, string Exe)> Programs()
+    internal static List<(int Pid, int Session, string Exe)> Programs()
     {
         var list = new List<(int, int, string)>();
         foreach (var p in Process.GetProcesses())

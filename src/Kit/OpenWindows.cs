@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Bridge.Kit.Services;
 using Bridge.Kit.Storage;
 
 namespace Bridge.Kit.Win32;
@@ -31,12 +32,8 @@ internal sealed class OpenWindows
         }
     }
 
-    static bool Running(string exe) => Process.GetProcesses().Any(p =>
-    {
-        using (p)
-            try { return string.Equals(p.MainModule?.FileName, exe, StringComparison.OrdinalIgnoreCase); }
-            catch { return false; } // no access to it
-    });
+    static bool Running(string exe) =>
+        Apps.Programs().Any(p => string.Equals(p.Exe, exe, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The pids that own a visible top-level window.</summary>
     public static HashSet<int> WindowPids()
