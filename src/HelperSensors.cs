@@ -20,7 +20,7 @@ internal static class HelperSensors
     static DateTime _retry;
 
     /// The helper is a Windows service; this is whether it's been set up, not whether it's running.
-    public static bool Installed => Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Bridge.Helper") is not null;
+    public static bool Installed { get { using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Bridge.Helper"); return key is not null; } }
 
     /// CPU temperature from the helper, or null when it has none or can't be reached.
     public static double? CpuTemp()
