@@ -142,7 +142,7 @@ internal static class Bluetooth
         // Class-of-device keeps the major class in bits 8–12 and the minor in bits 2–7. For
         // example, 0x240404 gives major 0x04 (audio) and minor 0x01, so it reads as "headset".
         uint major = (cod >> 8) & 0x1F, minor = (cod >> 2) & 0x3F;
-        string k = major switch
+        return major switch
         {
             4 => minor is 1 or 2 or 6 ? "headset" : "speaker",
             5 => (minor & 0x0F) is 1 or 2 ? "controller"
@@ -153,7 +153,6 @@ internal static class Bluetooth
             1 => "computer",
             _ => KindFromName(name, "other"),
         };
-        return k;
     }
 
     private static string KindFromName(string name, string fallback)

@@ -116,7 +116,7 @@ internal static class Info
                     var d = adapter.Description1;
                     // The same adapter name can be listed more than once; each name appears only
                     // once here.
-                    if (((uint)d.Flags & (uint)AdapterFlags.Software) == 0 && !list.Contains(d.Description)) list.Add(d.Description);
+                    if ((d.Flags & AdapterFlags.Software) == 0 && !list.Contains(d.Description)) list.Add(d.Description);
                 }
             }
         }

@@ -156,7 +156,7 @@ internal sealed partial class Notifications
     {
         try
         {
-            ((IApplicationActivationManager)(object)new ApplicationActivationManager()).ActivateApplication(aumid, null, 0, out _);
+            ((IApplicationActivationManager)new ApplicationActivationManager()).ActivateApplication(aumid, null, 0, out _);
             return;
         }
         catch { }

@@ -31,9 +31,8 @@ static class StorageInfo
             .ToList();
 
         var folders = new List<FolderUse>();
-        var sizes = (Name: "Downloads", Path: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
         foreach (var (name, path) in
-                 new[] { sizes,
+                 new[] { ("Downloads", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")),
                          ("Videos",    Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)),
                          ("Pictures",  Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)),
                          ("Documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)) })

@@ -59,8 +59,7 @@ static class SystemStats
         st.DiskFree  = drive.AvailableFreeSpace;
 
         // GPU and the two temperatures.
-        var s = await Task.Run(Sensors.Gpu);
-        (st.GpuName, st.Gpu, st.GpuTemp) = s;
+        (st.GpuName, st.Gpu, st.GpuTemp) = await Task.Run(Sensors.Gpu);
         st.CpuTemp = await Task.Run(Sensors.CpuTemp);
 
         return st;
