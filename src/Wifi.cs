@@ -5,7 +5,6 @@ using Windows.Devices.WiFi;
 using Windows.Networking.Connectivity;
 using Bridge.Desktop.Contracts;
 using Bridge.Kit.Storage;
-using Wlan = Windows.Devices.WiFi;
 
 namespace Bridge.Desktop;
 
@@ -17,11 +16,11 @@ static class Wifi
     /// Cached after the first successful lookup; a denied request or no adapter leaves it null, so
     /// the next call asks again.
     /// </summary>
-    static Wlan.WiFiAdapter? _adapter;
+    static WiFiAdapter? _adapter;
     static bool _scanning;
     static Task? _scan;
 
-    static async Task Scan (Wlan.WiFiAdapter a)
+    static async Task Scan (WiFiAdapter a)
     {
         try
         {
