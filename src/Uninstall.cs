@@ -53,9 +53,9 @@ static class Uninstall
             }
             // Blocks until Autologon closes, then rechecks; the user may have closed it without
             // pressing Disable.
-            var status2 = Autologon.Open().GetAwaiter().GetResult();
-            Bridge.Kit.Storage.Log.Info("uninstall: automatic sign-in is " + (status2.On ? "still on" : "off")
-                + (status2.Error is not null ? " (" + status2.Error + ")" : ""));
+            var after = Autologon.Open().GetAwaiter().GetResult();
+            Bridge.Kit.Storage.Log.Info("uninstall: automatic sign-in is " + (after.On ? "still on" : "off")
+                + (after.Error is not null ? " (" + after.Error + ")" : ""));
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
