@@ -7,7 +7,7 @@ using Bridge.Kit.Packages;
 using Bridge.Kit.Services;
 using Bridge.Kit.Win32;
 using Bridge.Kit.Storage;
- namespace Bridge.Desktop;
+namespace Bridge.Desktop;
 
 /// <summary>The back end of Bridge Desktop, which answers the interface's requests.</summary>
 internal sealed class BackEnd : IBackEnd

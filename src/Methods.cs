@@ -1,5 +1,3 @@
-using Bridge.Desktop;
-
 namespace Bridge.Desktop;
 
 /// <summary>
