@@ -24,7 +24,7 @@ internal static class Sensors
                 using (adapter)
                 {
                     var d = adapter.Description1;
-                    if (((uint)d.Flags & (uint)AdapterFlags.Software) != 0) continue;
+                    if ((d.Flags & AdapterFlags.Software) != 0) continue;
                     return (d.Description, Load(), Temperature(MemoryMarshal.Cast<Vortice.Luid, long>([d.Luid])[0]));
                 }
             }
