@@ -154,7 +154,7 @@ internal sealed class BackEnd : IBackEnd
         {
             results = AppSearch.Found(
                 from a in (await _apps.List()).Apps select (a.Id, a.Name), query).Select(
-                a => new { id = a.Item1, name = a.Item2, group = "App", keywords = "apps" })
+                a => new { id = a.Id, name = a.Name, group = "App", keywords = "apps" })
         };
     }
 
